@@ -698,7 +698,7 @@ namespace FenriLix
                 {
                     using (System.Net.Sockets.TcpClient client = new System.Net.Sockets.TcpClient())
                     {
-                        IAsyncResult result = client.BeginConnect("play.fenrilix.example", 44406, null, null);
+                        IAsyncResult result = client.BeginConnect(Net.Host("play.fenrilix.example"), 44406, null, null);
                         // Online means the TCP connect finished within 3 seconds. A timeout,
                         // refusal or exception all count as offline.
                         online = result.AsyncWaitHandle.WaitOne(3000) && client.Connected;
