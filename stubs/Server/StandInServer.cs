@@ -51,7 +51,6 @@ namespace FenriLix.Stubs
 
         public void Start()
         {
-            _game.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             _game.Start();
             _http.Start();
             Run(delegate { Serve(_http.GetContext()); });
