@@ -34,10 +34,7 @@ namespace FenriLix.Tests
             }
             File.Copy(Path.Combine(bin, "FenriLixGame.exe"), Path.Combine(Data, "files", "FenriLixGame.exe"), true);
             if (prepare != null) { prepare(Data); }
-            TcpListener free = new TcpListener(System.Net.IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            int port = FreePort();
             Server = new StandInServer(port, Data);
             Server.Start();
             Environment.SetEnvironmentVariable("FENRILIX_SERVER", "http://127.0.0.1:" + port);
@@ -59,6 +56,15 @@ namespace FenriLix.Tests
         public static object Invoke(object target, string method, params object[] args)
         {
             return target.GetType().GetMethod(method, Flags).Invoke(target, args);
+        }
+
+        public static int FreePort()
+        {
+            TcpListener free = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            return port;
         }
 
         public static void Click(Control control) { typeof(Control).GetMethod("OnClick", Flags).Invoke(control, new object[] { EventArgs.Empty }); }
