@@ -7,13 +7,11 @@ namespace FenriLix
     internal class SettingsForm : Form
     {
         private readonly IniFile _ini;
-        private readonly string _path;
         private readonly ComboBox _language, _resolution;
         private readonly CheckBox _window, _music, _sound;
 
         public SettingsForm(string configPath)
         {
-            _path = configPath;
             _ini = new IniFile(configPath);
             Text = "FenriLix - Settings";
             FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -39,14 +37,12 @@ namespace FenriLix
             FormClosed += delegate
             {
                 if (DialogResult != DialogResult.OK) { return; }
-                // Re-read, so lines that the launcher wrote meanwhile are kept.
-                IniFile ini = new IniFile(_path);
-                ini.Set(Config.Section, "Language", _language.Text);
-                ini.Set(Config.Section, "Resolution", _resolution.Text);
-                ini.Set(Config.Section, "WindowMode", _window.Checked ? "1" : "0");
-                ini.Set(Config.Section, "Music", _music.Checked ? "1" : "0");
-                ini.Set(Config.Section, "Sound", _sound.Checked ? "1" : "0");
-                ini.Save();
+                _ini.Set(Config.Section, "Language", _language.Text);
+                _ini.Set(Config.Section, "Resolution", _resolution.Text);
+                _ini.Set(Config.Section, "WindowMode", _window.Checked ? "1" : "0");
+                _ini.Set(Config.Section, "Music", _music.Checked ? "1" : "0");
+                _ini.Set(Config.Section, "Sound", _sound.Checked ? "1" : "0");
+                _ini.Save();
             };
         }
 
