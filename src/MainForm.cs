@@ -547,7 +547,8 @@ namespace FenriLix
             {
                 // Width is measured on the upper-case name, presumably how the button draws it,
                 // with 20 px padding.
-                Size size = TextRenderer.MeasureText(item.Name.ToUpperInvariant(), Theme.Font("Segoe UI", 9.5f, FontStyle.Bold));
+                Size size;
+                using (Font font = Theme.Font("Segoe UI", 9.5f, FontStyle.Bold)) { size = TextRenderer.MeasureText(item.Name.ToUpperInvariant(), font); }
                 _links.Controls.Add(new LinkLabelButton { Text = item.Name, Url = item.Url, Size = new Size(size.Width + 20, 28), Margin = new Padding(0, 0, 4, 0) });
             }
         }
@@ -606,9 +607,9 @@ namespace FenriLix
                     LauncherFeed feed = Json.Parse<LauncherFeed>(data);
                     Ui(delegate
                     {
-                        // The site feed can land before this one. Its news and subtitle are kept
-                        // over the launcher.json copies once they have loaded, so the later
-                        // patch-server response does not overwrite them.
+                        // The site feed can land before this one. Its news, and its subtitle when
+                        // it has one, are kept over the launcher.json copies once they have
+                        // loaded, so the later patch-server response does not overwrite them.
                         List<NewsItem> siteNews = _feed.News;
                         string siteSubtitle = _feed.Subtitle;
                         _feed = feed;
@@ -617,7 +618,7 @@ namespace FenriLix
                         if (_siteLoaded && siteNews != null && siteNews.Count > 0)
                         {
                             _feed.News = siteNews;
-                            _feed.Subtitle = siteSubtitle;
+                            if (!string.IsNullOrEmpty(siteSubtitle)) { _feed.Subtitle = siteSubtitle; }
                         }
                         if (feed.Links != null && feed.Links.Count > 0) { SetLinks(feed.Links); }
                         Invalidate();
