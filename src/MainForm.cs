@@ -545,8 +545,8 @@ namespace FenriLix
             _links.Controls.Clear();
             foreach (LinkItem item in links)
             {
-                // Width is measured on the upper-case name, presumably how the button draws it,
-                // with 20 px padding.
+                // Width is measured on the upper-case name, as the button draws it, with 20 px
+                // padding.
                 Size size;
                 using (Font font = Theme.Font("Segoe UI", 9.5f, FontStyle.Bold)) { size = TextRenderer.MeasureText(item.Name.ToUpperInvariant(), font); }
                 _links.Controls.Add(new LinkLabelButton { Text = item.Name, Url = item.Url, Size = new Size(size.Width + 20, 28), Margin = new Padding(0, 0, 4, 0) });
