@@ -281,8 +281,7 @@ namespace FenriLix
                 {
                     g.DrawPath(outline, path);
                 }
-                RectangleF b = path.GetBounds();
-                using (LinearGradientBrush fill = new LinearGradientBrush(b, Theme.GoldLight, Theme.GoldDark, LinearGradientMode.Vertical))
+                using (LinearGradientBrush fill = new LinearGradientBrush(path.GetBounds(), Theme.GoldLight, Theme.GoldDark, LinearGradientMode.Vertical))
                 {
                     g.FillPath(fill, path);
                 }
@@ -961,7 +960,7 @@ namespace FenriLix
                 Config.EnglishOnce(_baseDir);
                 IniFile ini = new IniFile(Path.Combine(_baseDir, "config.ini"));
                 ini.Set("CONNECTION SETTINGS", "ServerIP", "play.fenrilix.example");
-                ini.Set("CONNECTION SETTINGS", "ServerPort", 44406.ToString());
+                ini.Set("CONNECTION SETTINGS", "ServerPort", "44406");
                 ini.Save();
             }
             catch { }
@@ -997,7 +996,7 @@ namespace FenriLix
 
             try
             {
-                string args = "connect /uplay.fenrilix.example /p" + 44406 + " /mltoken:" + Gate.Token() + " /mlticket:" + ticket;
+                string args = "connect /uplay.fenrilix.example /p44406 /mltoken:" + Gate.Token() + " /mlticket:" + ticket;
                 _game = Process.Start(new ProcessStartInfo(exe, args) { WorkingDirectory = _baseDir, UseShellExecute = false });
                 // The guard starts only after Process.Start succeeds. If starting throws, the
                 // launcher stays visible.
